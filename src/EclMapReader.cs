@@ -75,7 +75,7 @@ internal static class Reader
                 }
                 // The message is cut to 1000 characters to keep the JSON error line bounded.
                 if (message.Length > 1000) message = message[..1000];
-                Console.Error.WriteLine(JsonSerializer.Serialize(new { ok = 1, error = new { phase, archive = archiveName, definition, type = error.GetType().Name, message } }));
+                Console.Error.WriteLine(JsonSerializer.Serialize(new { ok = false, error = new { phase, archive = archiveName, definition, type = error.GetType().Name, message } }));
                 return 2;
             }
             Console.Error.WriteLine("Startposition konnte nicht ermittelt werden: " + error.Message);
