@@ -37,10 +37,10 @@ public interface IHashFsReader : IFileSystem, IDisposable
 
     EntryType TryGetEntry(string path, out IEntry entry);
 
-    DirectoryListing GetDirectoryListing(string path, bool filesOnly = false, bool returnAbsolute = true);
+    DirectoryListing GetDirectoryListing(string path, bool filesOnly, bool returnAbsolute);
 }
 
-public sealed record HashFsV1Header(ushort Version, ushort Salt, uint NumEntries, uint StartOffset);
+public sealed record HashFsV1Header(ushort Version, uint NumEntries, uint StartOffset);
 
 public static class HashFsReader
 {
@@ -61,9 +61,10 @@ public static class HashFsReader
     {
         var reader = new BinaryReader(stream, Encoding.UTF8, true);
         if (reader.ReadUInt32() != Magic) throw new InvalidDataException("Not a HashFS archive.");
-        var header = new HashFsV1Header(reader.ReadUInt16(), reader.ReadUInt16(), 0, 0);
+        var version = reader.ReadUInt16();
+        reader.ReadUInt16(); // salt, which the writers leave at 0
         if (reader.ReadUInt32() != HashMethod) throw new InvalidDataException("Unknown HashFS hash method.");
-        header = header with { NumEntries = reader.ReadUInt32(), StartOffset = reader.ReadUInt32() };
+        var header = new HashFsV1Header(version, reader.ReadUInt32(), reader.ReadUInt32());
         HashFsReaderBase archive = header.Version switch
         {
             1 => new HashFsV1Reader(stream, header),
@@ -118,7 +119,7 @@ public abstract class HashFsReaderBase(Stream stream, HashFsV1Header header) : I
     /// <summary>
     /// A directory entry lists its children one a line, subdirectories with a leading "*".
     /// </summary>
-    public DirectoryListing GetDirectoryListing(string path, bool filesOnly = false, bool returnAbsolute = true)
+    public DirectoryListing GetDirectoryListing(string path, bool filesOnly, bool returnAbsolute)
     {
         var listing = new DirectoryListing([], []);
         foreach (var line in Encoding.UTF8.GetString(ReadAllBytes(path)).Split('\n', StringSplitOptions.RemoveEmptyEntries))
@@ -132,7 +133,7 @@ public abstract class HashFsReaderBase(Stream stream, HashFsV1Header header) : I
     }
 
     public string[] GetFiles(string directory) =>
-        TryGetEntry(directory, out _) == EntryType.Directory ? GetDirectoryListing(directory, true).Files.ToArray() : [];
+        TryGetEntry(directory, out _) == EntryType.Directory ? GetDirectoryListing(directory, true, true).Files.ToArray() : [];
 
     public void Dispose() => stream.Dispose();
 }
