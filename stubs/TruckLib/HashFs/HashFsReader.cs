@@ -47,6 +47,8 @@ public static class HashFsReader
     internal const uint Magic = 0x23534353; // "SCS#"
     internal const uint HashMethod = 0x59544943; // "CITY"
 
+    internal static ulong HashPath(string path) => CityHash.Hash64(Encoding.UTF8.GetBytes(path.TrimStart('/')));
+
     public static IHashFsReader Open(string path)
     {
         var stream = File.OpenRead(path);
@@ -91,7 +93,7 @@ public abstract class HashFsReaderBase(Stream stream, HashFsV1Header header) : I
 
     public Dictionary<ulong, IEntry> Entries { get; } = [];
 
-    public ulong HashPath(string path) => CityHash.Hash64(Encoding.UTF8.GetBytes(path.TrimStart('/')));
+    public ulong HashPath(string path) => HashFsReader.HashPath(path);
 
     public IEntry GetEntry(string path)
     {

@@ -48,7 +48,7 @@ public abstract class HashFsWriterBase
         var offset = (ulong)(HeaderSize + entries.Count * RecordSize);
         foreach (var (path, data, directory) in entries)
         {
-            writer.Write(CityHash.Hash64(Encoding.UTF8.GetBytes(path.TrimStart('/'))));
+            writer.Write(HashFsReader.HashPath(path));
             writer.Write(offset);
             writer.Write(directory ? 1u : 0u);
             writer.Write(0u); // crc, which no reader here checks
