@@ -45,7 +45,7 @@ static class DispatchDefinitions
         using var lowReader = HashFsReader.Open(low);
         // Overlay comes first, so its city name and capacity.sui take precedence over the lower
         // archive.
-        using var data = JsonDocument.Parse(JsonSerializer.Serialize(Read([highReader, lowReader]), (JsonSerializerOptions?)null));
+        using var data = Document(Read([highReader, lowReader]));
         var files = data.RootElement.GetProperty("files");
         // Six files are expected: two picked up by the scan, plus the capacity, economy and mass
         // files reached through includes, plus trailer/sample.sui; the accessory payload must be
@@ -97,7 +97,7 @@ static class DispatchDefinitions
     }
 
     private static JsonDocument Document(object value) =>
-        JsonDocument.Parse(JsonSerializer.Serialize(value, (JsonSerializerOptions?)null));
+        JsonDocument.Parse(JsonSerializer.Serialize(value));
 
     private static void LocaleSelfTest(string root, string definitions)
     {
@@ -129,7 +129,7 @@ static class DispatchDefinitions
                 var v1Header = ((HashFsV1Reader)reader).Header;
                 var directories = reader.Entries.Where(p => p.Value.IsDirectory).Select(p => p.Key).ToHashSet();
                 var rootlessBytes = File.ReadAllBytes(path);
-                for (var entry = 0; entry < (long)v1Header.NumEntries; entry++)
+                for (var entry = 0; entry < v1Header.NumEntries; entry++)
                 {
                     // v1 entry records are 32 bytes each, starting at StartOffset, with the path
                     // hash first; directory hashes are overwritten with small numbers so no
@@ -385,7 +385,7 @@ static class DispatchDefinitions
                     // even when the entry is refused for size, so a lower archive is never used in
                     // place of an oversized overlay entry.
                     if (entry.IsDirectory || entry.Size > 4_000_000 || entry.CompressedSize > 4_000_000 || bytesUsed + entry.Size > 8_000_000) break;
-                    var bytes = ((IFileSystem)archive).ReadAllBytes(current);
+                    var bytes = archive.ReadAllBytes(current);
                     // The size is checked again after reading, because the entry metadata alone is
                     // not relied on; every German table together may use at most 8,000,000 bytes.
                     if (bytes.Length != entry.Size || bytes.Length > 4_000_000 || bytesUsed + bytes.Length > 8_000_000) break;
@@ -455,7 +455,7 @@ static class DispatchDefinitions
                 else if (!files.ContainsKey(path))
                 {
                     if (entry.Size > 2_000_000) throw new InvalidDataException("Definitionsdatei zu groß.");
-                    var raw = ((IFileSystem)archive).ReadAllBytes(path);
+                    var raw = archive.ReadAllBytes(path);
                     total += raw.Length;
                     // The total and file count are checked after the read, so a single file may
                     // push past the limit once before this throws.
