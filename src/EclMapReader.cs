@@ -255,10 +255,10 @@ internal static class Reader
         {
             DispatchDefinitions.SelfTest(dir);
             var map = new Map();
-            var company = Company.Add(map, null, new System.Numerics.Vector3(100, 20, 100));
+            var company = Company.Add(map, null, new Vector3(100, 20, 100));
             company.CityName = "sample_city"; company.CompanyName = "sample_firm";
-            company.SpawnPoints.Add(new System.Numerics.Vector3(110,20,120), System.Numerics.Quaternion.Identity, CompanyDepotType.Load, CompanyUnloadDifficulty.Easy);
-            company.SpawnPoints.Add(new System.Numerics.Vector3(150,20,130), System.Numerics.Quaternion.CreateFromYawPitchRoll(.7f,0,0), CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
+            company.SpawnPoints.Add(new Vector3(110,20,120), Quaternion.Identity, CompanyDepotType.Load, CompanyUnloadDifficulty.Easy);
+            company.SpawnPoints.Add(new Vector3(150,20,130), Quaternion.CreateFromYawPitchRoll(.7f,0,0), CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
             map.Save(dir, "europe", true);
             var request = new Request("ETS2","sample_city","sample_firm",[]);
             var destination = Resolve(request, new DiskFileSystem(), Path.Combine(dir,"europe"));
@@ -296,20 +296,20 @@ internal static class Reader
             try { Resolve(request with { company = "absent" }, new DiskFileSystem(), Path.Combine(dir, "europe")); }
             catch (InvalidDataException) { wrongCompany = true; }
             if (!wrongCompany) throw new Exception("Wrong company accepted.");
-            company.SpawnPoints.Add(new System.Numerics.Vector3(140,20,140), System.Numerics.Quaternion.Identity, CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
+            company.SpawnPoints.Add(new Vector3(140,20,140), Quaternion.Identity, CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
             // Two easy unload spots, at X 140 and X 150: the lower X comes first.
             var firstSpot = Select(request, company); // no neighbours: own easy-unload must win
             if (firstSpot.position[0] != 140 || firstSpot.source != "map_easy_unload") throw new Exception("Several easy unloading points not resolved deterministically.");
 
             // When own company has no unload spots, fall back to neighbour's easy unload
             company.SpawnPoints.Clear();
-            company.SpawnPoints.Add(new System.Numerics.Vector3(1,2,3), System.Numerics.Quaternion.Identity, CompanyDepotType.Load, CompanyUnloadDifficulty.Easy);
-            var nearNeighbour = Company.Add(map, null, new System.Numerics.Vector3(300,20,300));
+            company.SpawnPoints.Add(new Vector3(1,2,3), Quaternion.Identity, CompanyDepotType.Load, CompanyUnloadDifficulty.Easy);
+            var nearNeighbour = Company.Add(map, null, new Vector3(300,20,300));
             nearNeighbour.CityName = "sample_city"; nearNeighbour.CompanyName = "near_firm";
-            nearNeighbour.SpawnPoints.Add(new System.Numerics.Vector3(310,20,310), System.Numerics.Quaternion.Identity, CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
-            var farNeighbour = Company.Add(map, null, new System.Numerics.Vector3(9000,20,9000));
+            nearNeighbour.SpawnPoints.Add(new Vector3(310,20,310), Quaternion.Identity, CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
+            var farNeighbour = Company.Add(map, null, new Vector3(9000,20,9000));
             farNeighbour.CityName = "sample_city"; farNeighbour.CompanyName = "far_firm";
-            farNeighbour.SpawnPoints.Add(new System.Numerics.Vector3(9010,20,9010), System.Numerics.Quaternion.Identity, CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
+            farNeighbour.SpawnPoints.Add(new Vector3(9010,20,9010), Quaternion.Identity, CompanyDepotType.Unload, CompanyUnloadDifficulty.Easy);
             // The far neighbour is passed first, to show that order depends on distance and not on
             // input order.
             var fromNeighbour = Select(request, company, [farNeighbour, nearNeighbour]);
