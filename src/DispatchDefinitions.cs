@@ -134,10 +134,10 @@ static class DispatchDefinitions
                     // v1 entry records are 32 bytes each, starting at StartOffset, with the path
                     // hash first; directory hashes are overwritten with small numbers so no
                     // directory can be found by its path.
-                    var headerOffset = checked((int)v1Header.StartOffset + entry * 32);
-                    var pathHash = BinaryPrimitives.ReadUInt64LittleEndian(rootlessBytes.AsSpan(headerOffset, 8));
+                    var recordOffset = checked((int)v1Header.StartOffset + entry * 32);
+                    var pathHash = BinaryPrimitives.ReadUInt64LittleEndian(rootlessBytes.AsSpan(recordOffset, 8));
                     if (directories.Contains(pathHash))
-                        BinaryPrimitives.WriteUInt64LittleEndian(rootlessBytes.AsSpan(headerOffset, 8), (ulong)entry + 1);
+                        BinaryPrimitives.WriteUInt64LittleEndian(rootlessBytes.AsSpan(recordOffset, 8), (ulong)entry + 1);
                 }
                 var rootlessDir = Path.Combine(root, "rootless-locale");
                 Directory.CreateDirectory(rootlessDir);
@@ -502,12 +502,12 @@ static class DispatchDefinitions
                 progress?.Invoke(null, element);
                 // Includes go through the AssetLoader over all definition archives, so an include
                 // missing from every archive throws instead of being skipped.
-                var raw2 = loader.ReadAllBytes(element);
-                total += raw2.Length;
+                var includedBytes = loader.ReadAllBytes(element);
+                total += includedBytes.Length;
                 // Included files share the 48,000,000-byte running total and the 100,000-file cap
                 // with the directory walk above.
-                if (raw2.Length > 2_000_000 || total > 48_000_000 || files.Count >= 100000) throw new InvalidDataException("Include-Daten zu groß.");
-                files[element] = new UTF8Encoding(false, true).GetString(raw2);
+                if (includedBytes.Length > 2_000_000 || total > 48_000_000 || files.Count >= 100000) throw new InvalidDataException("Include-Daten zu groß.");
+                files[element] = new UTF8Encoding(false, true).GetString(includedBytes);
                 queue.Enqueue(element);
             }
         }

@@ -243,7 +243,7 @@ internal static class Reader
         if (values.Any(v => !double.IsFinite(v)) || values.Take(3).Any(v => Math.Abs(v) > 1000000)) throw new InvalidDataException("Ungültige Kartenposition.");
         // Squared length must stay within 0.98 to 1.02, so only a near-unit quaternion is accepted
         // as a rotation.
-        var length = q.LengthSquared(); if (length < 0.98f || length > 1.02f) throw new InvalidDataException("Ungültige Kartenposition.");
+        var lengthSquared = q.LengthSquared(); if (lengthSquared < 0.98f || lengthSquared > 1.02f) throw new InvalidDataException("Ungültige Kartenposition.");
         return new Destination(request.game, request.city, request.company, [p.X, p.Y, p.Z], [q.W, q.X, q.Y, q.Z], source);
     }
 
@@ -276,9 +276,9 @@ internal static class Reader
                 if (fromArchive.position[0] != 150 || fromArchive.position[2] != 130) throw new Exception("HashFS lookup failed.");
                 if (!InspectMod(archive).Any(p => p.StartsWith("map/europe/") && p.EndsWith(".base"))) throw new Exception("Map file missing from mod inventory.");
             }
-            foreach (var version in new[] { false, true })
+            foreach (var v2 in new[] { false, true })
             {
-                HashFsWriterBase archiveWriter = version ? new HashFsV2Writer() : new HashFsV1Writer();
+                HashFsWriterBase archiveWriter = v2 ? new HashFsV2Writer() : new HashFsV1Writer();
                 archiveWriter.Add(new byte[] { 1 }, "/def/vehicle/trailer_owned/sample/paint_job/ecl.sii");
                 archiveWriter.Add(new byte[] { 2 }, "/vehicle/trailer_owned/sample/ecl.mat");
                 var file = Path.Combine(dir, "mod.scs");
